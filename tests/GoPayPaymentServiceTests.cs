@@ -148,7 +148,8 @@ namespace Elvavex.Payments.GoPayPayments.Tests
             var order = await PaidOrder(service, Payment.SessionState.Paid);
             var result = Assert.IsType<ContentResult>(await service.CallAction(Request($"?id={PayId(order)}"), "notify"));
             Assert.Equal(("text/plain", "Ok"), (result.ContentType, result.Content));
-            Assert.Equal(("zaplaceno", 20), (Stored(order).OrderStateUUID, Stored(order).PayState));
+            var stored = Stored(order);
+            Assert.Equal(("zaplaceno", 20), (stored.OrderStateUUID, stored.PayState));
         }
 
         [Fact]
